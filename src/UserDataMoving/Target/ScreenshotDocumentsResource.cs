@@ -1,0 +1,29 @@
+namespace Oblatix.ManicTime.Server.UserDataMoving.Target;
+
+/// <summary>
+/// Data carrier naming a screenshot by user, environment, capture time and sequence. String
+/// properties are null until set.
+/// </summary>
+public class ScreenshotDocumentsResource
+{
+    public string OpenIdConnectUserId { get; set; } = null!;
+    public string EnvironmentId { get; set; } = null!;
+    public DateTimeOffset
+        ScreenshotTime { get; set; }
+    public long Sequence { get; set; }
+
+    /// <summary>
+    /// In the initializer, the left side names the property and the right side resolves to the
+    /// identically named parameter.
+    /// </summary>
+    public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence)
+    {
+        return new ScreenshotDocumentsResource()
+        {
+            OpenIdConnectUserId = OpenIdConnectUserId,
+            EnvironmentId = environmentId,
+            ScreenshotTime = screenshotTime,
+            Sequence = sequence
+        };
+    }
+}
