@@ -31,24 +31,7 @@ public partial class UserService : IUserService
         await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId,
-        CancellationToken cancellationToken) {
-        using var _ = Profiler.Task();
-
-        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken)
-            .ConfigureAwait(false);
-        var user = users.SingleOrDefault();
-
-        // Unlike SetMailErrorAsync, a missing user gives null rather than an exception.
-        if (user == null) {
-            return null;
-        }
-
-        user = user.SetPrimaryTeamId(primaryTeamId);
-        return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-    }
-
-    public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken) {
+    public async Task<ServerUser?> UnlockUserAsync(ManicTimeUser user, CancellationToken cancellationToken) {
         using var _ = Profiler.Task();
 
         // Only ManicTimeUser is accepted here. Any other IUserSource throws InvalidCastException.
@@ -100,7 +83,7 @@ public partial class UserService : IUserService
     private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken) {
         using var _ = Profiler.Task();
 
-        var details = WindowsUser.GetUserDetails(user.UserName);
+        var details = await _windowsUserFinder.GetUserDetailsAsync(user.UserKey, cancellationToken);
 
         // A user the directory does not return is skipped without saving.
         if (details == null) {

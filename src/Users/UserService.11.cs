@@ -1,5 +1,4 @@
 using System.Security.Principal;
-using Oblatix.ManicTime.Server.UiHandlers.Common.Users;
 using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;

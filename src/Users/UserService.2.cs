@@ -18,77 +18,8 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser,
-        CancellationToken cancellationToken)
-    {
-        var serverUser = await GetUserAsync(manicTimeUser, cancellationToken).ConfigureAwait(false);
-
-        // If the user is unknown, this returns null and no reset secret is stored.
-        if (serverUser is null)
-            return null;
-
-        var userSource = CreateUserSource(manicTimeUser.Username, manicTimeUser.DisplayName);
-
-        var passwordResetSecret = serverUser.PasswordResetSecret;
-
-        const string passwordResetLinkChars =
-            "0123456789ABCDEFGHIJLKMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
-
-        // The upper bound is exclusive, so the target length is 10 to 19 characters. The existing
-        // secret is kept as a prefix and only extended. If it is already that long or longer, it
-        // is stored unchanged.
-        var length = RandomNumberGenerator.GetInt32(10, 20);
-
-        while (passwordResetSecret.Length < length)
-            passwordResetSecret += passwordResetLinkChars[RandomNumberGenerator.GetInt32(passwordResetLinkChars.Length)];
-
-        // Only this second user source carries the secret, so it is the one that gets persisted.
-        userSource = CreateUserSource(manicTimeUser.Username, manicTimeUser.DisplayName, passwordResetSecret: passwordResetSecret);
-
-        await SetPasswordResetSecretAsync(userSource, cancellationToken).ConfigureAwait(false);
-
-        return serverUser;
-    }
-
-    public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser,
-        CancellationToken cancellationToken)
-    {
-        var serverUser = await GetUserAsync(manicTimeUser, cancellationToken).ConfigureAwait(false);
-
-        // A reset goes ahead only while a non-blank reset secret is stored. Null tells the caller
-        // there is no pending reset.
-        if (string.IsNullOrWhiteSpace(serverUser.PasswordResetSecret))
-            return null;
-
-        var userSource = CreateUserSource(manicTimeUser.Username, manicTimeUser.DisplayName);
-        userSource = CreateUserSource(manicTimeUser.Username, manicTimeUser.DisplayName, passwordResetSecret: serverUser.PasswordResetSecret);
-
-        await ResetPasswordAsync(userSource, cancellationToken).ConfigureAwait(false);
-
-        return serverUser;
-    }
-
-    public async Task<ServerUser>
-        ResetPasswordHardAsync(ManicTimeUser manicTimeUser,
-            CancellationToken cancellationToken)
-    {
-        var serverUser = await GetUserAsync(manicTimeUser, cancellationToken).ConfigureAwait(false);
-
-        // Same rule as the normal reset: without a stored secret, nothing is changed and null is
-        // returned.
-        if (string.IsNullOrWhiteSpace(serverUser.PasswordResetSecret))
-            return null;
-
-        var userSource = CreateUserSource(manicTimeUser.Username, manicTimeUser.DisplayName);
-        userSource = CreateUserSource(manicTimeUser.Username, manicTimeUser.DisplayName, passwordResetSecret: serverUser.PasswordResetSecret);
-
-        await ResetPasswordHardAsync(userSource, cancellationToken).ConfigureAwait(false);
-
-        return serverUser;
-    }
-
     [SupportedOSPlatform("windows")]
-    private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
+    private async Task UpdateUserDetailsFromActiveDirectoryAsync(CancellationToken cancellationToken)
     {
         using var win = WindowsIdentity.GetCurrent();
         var principle = new WindowsPrincipal(win);
@@ -175,37 +106,6 @@ public partial class UserService : IUserService
         return await DeactivateAsync(serverUser, serverAdminUsers, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
-    {
-        var activeUsers = await GetUsersAsync(cancellationToken).ConfigureAwait(false);
-
-        var serverAdminsTask = GetServerAdminsAsync(cancellationToken);
-
-        var secureSettingsTask = securityService
-            .GetSecureSettingsAsync([SecureSettings.UserCountLicense],
-                cancellationToken);
-
-        // Both tasks are awaited first, so the Result reads below are already complete and do not
-        // block.
-        await Task.WhenAll(secureSettingsTask, serverAdminsTask).ConfigureAwait(false);
-
-        var serverAdminCount = serverAdminsTask.Result.Count();
-
-        var licenseLimit = secureSettingsTask.Result[SecureSettings.UserCountLicense];
-
-        const int defaultLimit = 5;
-        // If the licence value is missing or not an integer, the limit defaults to 5. Server
-        // admins do not count against the limit.
-        var limit = licenseLimit.HasValue && int.TryParse(licenseLimit, out var parsedLimit)
-            ? parsedLimit - serverAdminCount
-            : defaultLimit - serverAdminCount;
-
-        // Admins are subtracted from both sides, so the result equals activeUsers < licence.
-        // Example: licence 10, 2 admins, 7 active users gives 5 < 8, which is true.
-        var currentUserCount = activeUsers.Length - serverAdminCount;
-        return currentUserCount < limit;
-    }
-
     public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(
         IEnumerable<ServerUser> users, int currentUserId, CancellationToken cancellationToken = default)
     {
@@ -228,36 +128,5 @@ public partial class UserService : IUserService
 
         var operationsAllowed = GetAllowedOperationsAsync(user, admins, currentUserId, adminLimit);
         return operationsAllowed.Contains(serverUserOperation);
-    }
-
-    public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
-    {
-        // The new address is passed on to a verification email here; nothing else in this method
-        // stores it.
-        await SendVerificationEmailAsync(userId, email, cancellationToken).ConfigureAwait(false);
-    }
-
-    public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-    {
-        var removeAllExpiredResets = CommandDefinition.ForProcedure(
-            "[StorageProcedures].[SSP_RemoveAllExpiredPasswordResets]",
-            null,
-            cancellationToken: cancellationToken);
-
-        var db = await dapperDataConnection.GetOpenDatabaseConnectionAsync(cancellationToken).ConfigureAwait(false);
-
-        await db.ExecuteAsync(removeAllExpiredResets).ConfigureAwait(false);
-    }
-
-    public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
-    {
-        var setMailError = new CommandDefinition(
-            "EXEC [StorageProcedures].SSP_SetMailError @userId, @mailError",
-            new { userId, mailError },
-            cancellationToken: cancellationToken);
-
-        var db = await dapperDataConnection.GetOpenDatabaseConnectionAsync(cancellationToken).ConfigureAwait(false);
-
-        await db.ExecuteAsync(setMailError).ConfigureAwait(false);
     }
 }

@@ -10,7 +10,7 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
+    public async Task<ServerUser> CreateUserAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
     {
         using var step = Profiler.Task();
         var manicTimeUserTyped = (ManicTimeUser)manicTimeUser;

@@ -2,12 +2,10 @@ using System.Collections.Immutable;
 using System.Data;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Sql;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
-using Oblatix.ManicTime.Shared.Multitenancy.Cache;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 

@@ -1,19 +1,5 @@
-using Oblatix.ManicTime.Server.Append;
-using Oblatix.ManicTime.Server.Definitions;
-using Oblatix.ManicTime.Server.InstanceSettings;
-using Oblatix.ManicTime.Server.Licensing_;
-using Oblatix.ManicTime.Server.ServerMail;
-using Oblatix.ManicTime.Shared.Axis;
-using Oblatix.ManicTime.Shared.Cryptography;
-using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Services.Licensing_;
-using Oblatix.ManicTime.Shared.Services.ServerSettings;
-using Oblatix.ManicTime.Shared.Services.Users_;
-using Oblatix.ManicTime.Shared.Services.Users_.Models;
-using Oblatix.ManicTime.Shared.Services.Users_.Privacy_;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Xml;
 using Microsoft.Extensions.Logging;
 
 namespace Oblatix.ManicTime.Server.Users;
@@ -73,8 +59,8 @@ public partial class UserService : IUserService
                 serverUser = await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
             }
 
-            // false marks a newly created user, true an existing one.
-            return new GetOrCreateUserResult(serverUser, false);
+            // true marks a newly created user, false an existing one.
+            return new GetOrCreateUserResult(serverUser, true);
         }
 
         // A null username counts as empty, so a stored empty username does not trigger a save on
@@ -87,7 +73,7 @@ public partial class UserService : IUserService
                 serverUser.UserKey), cancellationToken).ConfigureAwait(false);
         }
 
-        return new GetOrCreateUserResult(serverUser, true);
+        return new GetOrCreateUserResult(serverUser, false);
     }
 
     public async Task<ServerUser[]> GetOrCreateUsersAsync(
@@ -109,7 +95,7 @@ public partial class UserService : IUserService
     }
 
     public async Task<ServerUser?> LockUserAsync(
-        IUserSource user,
+        ManicTimeUser user,
         CancellationToken cancellationToken)
     {
         using var _ = Profiler.Task();
@@ -127,7 +113,7 @@ public partial class UserService : IUserService
             return null;
 
         var lockedUser = serverUser.Lock(
-            manicTimeUser.LockSecret.ToLowerHex());
+            manicTimeUser.LockSecret.Encrypt());
 
         return await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
     }

@@ -6,22 +6,6 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task RemoveAllDeletedUserReferencesAsync(
-        CancellationToken cancellationToken)
-    {
-        using IDisposable performance = Profiler.Task("UserService.RemoveAllDeletedUserReferences", null);
-
-        // IncludeMarkedAsDeleted is set so the query can return deleted users; the filter then
-        // keeps only those.
-        foreach (ServerUser user in (await _userDatabase.GetAsync(UserDatabaseQuery.All with
-        {
-            IncludeMarkedAsDeleted = true
-        }, cancellationToken).ConfigureAwait(false)).Where(a => a.Deleted))
-        {
-            await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
-        }
-    }
-
     public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
     {
         using IDisposable performance = Profiler.Task("UserService.RemoveAllExpiredPasswordResetsAsync", null);

@@ -1,9 +1,8 @@
 using Autofac;
-using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Administration.OrganizationSettings.WindowsAccountFinders;
+using Oblatix.ManicTime.Server.Auth;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Authentication;
 using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Pagination;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using System;
@@ -77,7 +76,7 @@ public partial class UserService : IUserService
             // Returns null, without saving, when no user matches, none has a stored reset secret,
             // or the secrets differ. Spaces are removed only from the stored secret.
             if (user?.PasswordResetSecret == null
-                    || user.PasswordResetSecret.RemoveSpaces() != manicTimeUser.PasswordResetSecret)
+                    || user.PasswordResetSecret.RemoveSpaces() != SecretHasher.Hash(manicTimeUser.PasswordResetSecret))
             {
                 return null;
             }

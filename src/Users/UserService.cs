@@ -1,5 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Versioning;
+using Oblatix.ManicTime.Server.Configuration;
+using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
@@ -16,6 +18,7 @@ using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace Oblatix.ManicTime.Server.Users;
 
@@ -48,6 +51,8 @@ public partial class UserService : IUserService
     private readonly AssignmentUpdaterFactory _assignmentUpdaterFactory;
     private readonly TimeProvider _timeProvider;
     private readonly ILicenseReader _licenseReader;
+    private readonly DapperDataConnection dapperDataConnection;
+    private readonly IOptions<ActiveDirectorySettings> activeDirectorySettings;
 
     public UserService(
         IUserDatabase userDatabase, 
@@ -66,6 +71,8 @@ public partial class UserService : IUserService
         IMultitenancySettings multitenancySettings,
         NotificationService notificationService,
         IServiceProvider serviceProvider,
+        DapperDataConnection dapperDataConnection,
+        IOptions<ActiveDirectorySettings> activeDirectorySettings,
         TagCombinationListDatabase tagCombinationListDatabase,
         AnnualLeaveDatabase annualLeaveDatabase,
         AssignmentUpdaterFactory assignmentUpdaterFactory,
@@ -90,6 +97,8 @@ public partial class UserService : IUserService
         _annualLeaveDatabase = annualLeaveDatabase;
         _assignmentUpdaterFactory = assignmentUpdaterFactory;
         _timeProvider = timeProvider;
+        this.dapperDataConnection = dapperDataConnection;
+        this.activeDirectorySettings = activeDirectorySettings;
         // Resolved once at construction. GetRequiredService throws if ILicenseReader is not
         // registered, so this service can't be built without it.
         _licenseReader = serviceProvider.GetRequiredService<ILicenseReader>();
@@ -352,61 +361,6 @@ public partial class UserService : IUserService
                 _logger.LogTrace("Migrating user settings: Username {user.Username} migrated to {newUsername}", user.Username, newUsername);
             }
         }
-    }
-
-    public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-    {
-        const int usernamesPerBatch = 2000;
-        // Duplicates are removed by username and source before batching. E.g. 4500 distinct
-        // entries make three queries of 2000, 2000 and 500.
-        var usernamesWithSource = userSources.Distinct(new UsernameAndSourceEqualityComparer()).ToArray();
-
-        // Empty input returns at once without touching the database.
-        if (usernamesWithSource.Length is 0) { return []; }
-
-        var result = new List<ServerUser>();
-
-        foreach (var usernameWithSourceBatch in usernamesWithSource.Chunk(usernamesPerBatch))
-        {
-            var batchResult = await _userDatabase.GetAsync(usernameWithSourceBatch, cancellationToken);
-            // Results are appended in batch order. This method only reads, and nothing is created
-            // here.
-            result.AddRange(batchResult);
-        }
-
-        return result.ToArray();
-    }
-
-    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        // We need this lock because multiple works might run this command concurrently.
-        // Scenario: worker A creates user "x", SQL transaction still pending commit.
-        // Worker B also tries to create user "x" but it hangs in the transaction phase
-        // because worker A hasn't finished. This is because default transaction isolations level is 
-        // READ_COMMITTED in SQL. Meaning that worker A commits, worker B reads, no user
-        // exists, create user => exception for duplicate user "x".
-        using var l = await _getOrCreateUserLock.LockWaitAsync(userSource.Username, cancellationToken);
-
-        // only exact match, including cArIlLiOnS
-        var user = await GetAsync(userSource, cancellationToken);
-
-        if (user is not null)
-        {
-            return new GetOrCreateUserResult(user, false);
-        }
-
-        var addedUser = await CreateUserAsync(userSource, cancellationToken);
-        return new GetOrCreateUserResult(addedUser, true);
-    }
-
-    public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        var user = await _userDatabase.FindByUsernameExactAsync(userSource.Username, cancellationToken);
-        // The name must match exactly, including case, and the source must match too. A name held
-        // by a user from another source counts as not found.
-        if (user is null || user.Source != userSource.UserSourceType) { return null; }
-
-        return user;
     }
 
     public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)

@@ -42,6 +42,34 @@ public class WindowsUserFinder : IWindowsUserFinder
     }
 
     /// <summary>
+    /// Find the domain account of that name.
+    /// </summary>
+    /// <param name="username">Username, with or without domain.</param>
+    /// <returns>The account, or null if the domain has none.</returns>
+    public ActiveDirectoryUser? GetByUsername(string? username)
+    {
+        if (string.IsNullOrEmpty(username))
+        {
+            return null;
+        }
+
+        try
+        {
+            using var principalContext = new PrincipalContext(ContextType.Domain);
+            using var user = UserPrincipal.FindByIdentity(principalContext, username);
+            return user is null
+                ? null
+                : new ActiveDirectoryUser(user.UserPrincipalName, $"{SharedWindowsHelper.GetMachineNetBiosDomain()}\\{user.SamAccountName}",
+                    user.DisplayName ?? user.Name, user.EmailAddress);
+        }
+        catch (Exception e)
+        {
+            ApplicationLog.WriteError(e);
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Find windows user by security Id.
     /// </summary>
     /// <param name="securityIdentifier">Security Id to find user by.</param>

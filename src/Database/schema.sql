@@ -1,0 +1,70 @@
+-- The server's tables (database dbo) and procedures (database StorageProcedures), for MariaDB.
+-- Applied by scripts/mariadb.sh; every statement may run again.
+
+CREATE TABLE IF NOT EXISTS Users (
+    UserId INT AUTO_INCREMENT PRIMARY KEY,
+    UserType VARCHAR(50) NOT NULL,
+    UserKey VARCHAR(256) NOT NULL,
+    Username VARCHAR(256) NULL,
+    FullUsername VARCHAR(256) NOT NULL,
+    DisplayName VARCHAR(256) NULL,
+    Email VARCHAR(256) NULL,
+    Source INT NOT NULL,
+    IsAdmin BOOL NOT NULL,
+    Enabled BOOL NOT NULL,
+    Archived BOOL NOT NULL,
+    Deleted BOOL NOT NULL,
+    PrimaryTeamId INT NULL,
+    Password VARCHAR(512) NULL,
+    Token VARCHAR(512) NULL,
+    CookieSecret VARCHAR(512) NULL,
+    LockSecret VARCHAR(512) NULL,
+    PasswordResetSecret VARCHAR(512) NULL,
+    PasswordResetDate DATETIME(6) NULL,
+    MailError TEXT NULL,
+    TimeZoneId VARCHAR(100) NULL,
+    Created DATETIME(6) NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS AppSettings (
+    ScopeType VARCHAR(50) NOT NULL,
+    ScopeId VARCHAR(100) NOT NULL,
+    RootKey VARCHAR(200) NOT NULL,
+    Value LONGTEXT NOT NULL,
+    PRIMARY KEY (ScopeType, ScopeId, RootKey)
+);
+
+CREATE TABLE IF NOT EXISTS CustomWorkTimeSettings (Id INT AUTO_INCREMENT PRIMARY KEY, User_ID INT NOT NULL);
+CREATE TABLE IF NOT EXISTS Timelines (TimelineKey VARCHAR(100) PRIMARY KEY, UserId INT NOT NULL, SchemaName VARCHAR(100) NOT NULL);
+CREATE TABLE IF NOT EXISTS Tags (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    TimelineKey VARCHAR(100) NOT NULL,
+    StartTime DATETIME(6) NOT NULL,
+    EndTime DATETIME(6) NOT NULL,
+    Name VARCHAR(1000) NOT NULL
+);
+CREATE TABLE IF NOT EXISTS Teams (Id INT AUTO_INCREMENT PRIMARY KEY, AutoJoin BOOL NOT NULL);
+CREATE TABLE IF NOT EXISTS UserTeams (TeamId INT NOT NULL, UserId INT NOT NULL, PRIMARY KEY (TeamId, UserId));
+CREATE TABLE IF NOT EXISTS TeamManagers (TeamId INT NOT NULL, UserId INT NOT NULL, PRIMARY KEY (TeamId, UserId));
+CREATE TABLE IF NOT EXISTS AnnualLeaves (
+    Id INT AUTO_INCREMENT PRIMARY KEY,
+    UserId INT NULL,
+    YearStart DATETIME NOT NULL,
+    YearEnd DATETIME NOT NULL,
+    AnnualLeaveDays DECIMAL(6, 2) NOT NULL
+);
+CREATE TABLE IF NOT EXISTS LeaveRequests (Id INT AUTO_INCREMENT PRIMARY KEY, UserId INT NOT NULL);
+CREATE TABLE IF NOT EXISTS OnDutySettings (UserId INT PRIMARY KEY);
+CREATE TABLE IF NOT EXISTS Notifications (Id INT AUTO_INCREMENT PRIMARY KEY, UserId INT NOT NULL);
+CREATE TABLE IF NOT EXISTS ServerRoleUsers (RoleId INT NOT NULL, UserId INT NOT NULL, PRIMARY KEY (RoleId, UserId));
+CREATE TABLE IF NOT EXISTS TagCombinationLists (Id INT AUTO_INCREMENT PRIMARY KEY, UserId INT NOT NULL);
+CREATE TABLE IF NOT EXISTS Screenshots (Id INT AUTO_INCREMENT PRIMARY KEY, UserId INT NOT NULL);
+CREATE TABLE IF NOT EXISTS AssignmentRules (Id INT AUTO_INCREMENT PRIMARY KEY, UserId INT NULL);
+
+DELIMITER //
+CREATE OR REPLACE PROCEDURE StorageProcedures.SSP_DeleteUserTimelines(IN p_userId INT)
+BEGIN
+    DELETE FROM dbo.Tags WHERE TimelineKey IN (SELECT TimelineKey FROM dbo.Timelines WHERE UserId = p_userId);
+    DELETE FROM dbo.Timelines WHERE UserId = p_userId;
+END//
+DELIMITER ;
