@@ -1,6 +1,7 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc.Formatters;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
@@ -26,7 +27,9 @@ builder.Services.AddControllers(options =>
 }).AddNewtonsoftJson();
 builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
     .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
-builder.Services.AddAuthorization();
+// The default policy names the scheme, so UseUi's authentication of UI requests signs them in.
+builder.Services.AddAuthorization(options => options.DefaultPolicy =
+    new AuthorizationPolicyBuilder(BasicAuthenticationHandler.SchemeName).RequireAuthenticatedUser().Build());
 
 var app = builder.Build();
 ApplicationLog.Logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Oblatix.ManicTime.Server");

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using Oblatix.ManicTime.Shared.Ui;
 
 namespace Oblatix.ManicTime.Shared.Ui
@@ -21,7 +22,7 @@ namespace Oblatix.ManicTime.Shared.Ui
 
     public static class UiRequestJsonOptions
     {
-        public static JsonSerializerOptions Default { get; } = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+        public static JsonSerializerOptions Default { get; } = new(JsonSerializerDefaults.Web) { WriteIndented = true, TypeInfoResolver = new DefaultJsonTypeInfoResolver() };
 
         /// <summary>
         /// One line a document, as NDJSON needs.
