@@ -41,7 +41,7 @@ public class ServerModule(IConfiguration configuration, string contentRootPath) 
         builder.RegisterInstance(Options.Create(configuration.GetSection("ActiveDirectory").Get<ActiveDirectorySettings>() ?? new()));
         builder.RegisterInstance(TimeProvider.System);
         builder.RegisterInstance(new RequestTypeCache(ThisAssembly));
-        builder.RegisterType<UserContextAccessor>().AsImplementedInterfaces().SingleInstance();
+        builder.RegisterType<UserContextAccessor>().AsSelf().AsImplementedInterfaces().SingleInstance();
         builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
         builder.RegisterType<LicenseStore>().AsImplementedInterfaces().SingleInstance();
         builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();

@@ -70,6 +70,7 @@ public class UserContextAccessor : IUserContextScopeFactory, IUserAccessor, IAut
 
     public ServerUser User => Current.Value?.User ?? throw new InvalidOperationException("There is no current user.");
     public AuthorizationToken Token => Current.Value?.Token ?? AuthorizationToken.NotSet;
+    public SettingsScope SettingsScope => Current.Value?.SettingsScope ?? SettingsScopes.Global;
 
     public IDisposable Create(UserContext userContext)
     {

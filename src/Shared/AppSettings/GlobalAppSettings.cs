@@ -12,7 +12,7 @@ namespace Oblatix.ManicTime.Shared.AppSettings;
 /// Settings stored as rows of (scope type, scope id, root key, JSON value). The snapshot reads the
 /// global scope; an updater edits the rows of its scopes and writes them on CommitAsync.
 /// </summary>
-public class GlobalAppSettings(DapperDataConnection database, IUserAccessor userAccessor)
+public class GlobalAppSettings(DapperDataConnection database, UserContextAccessor userContextAccessor)
 {
     internal static readonly JsonSerializerSettings Json = new() { ContractResolver = new CamelCasePropertyNamesContractResolver() };
 
@@ -28,12 +28,12 @@ public class GlobalAppSettings(DapperDataConnection database, IUserAccessor user
         GetUpdaterAsync([SettingsScopes.Global], cancellationToken);
 
     /// <summary>
-    /// Without scopes, the updater edits the current user's scope: with multitenancy each user is
-    /// their own tenant.
+    /// Without scopes, the updater edits the current user context's scope: with multitenancy each
+    /// user is their own tenant.
     /// </summary>
     public async Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(SettingsScope[]? scopes = null, CancellationToken cancellationToken = default)
     {
-        scopes ??= [SettingsScopes.User(userAccessor.User.UserId)];
+        scopes ??= [userContextAccessor.SettingsScope];
         var transaction = await database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         var values = new Dictionary<SettingsKey, string>();
         foreach (var scope in scopes)

@@ -28,4 +28,4 @@ public enum LicenseKeyType
     Full
 }
 
-public class SHA1EncryptionNotSupportedException(string message) : Exception(message);
+public class SHA1EncryptionNotSupportedException : Exception;
