@@ -14,7 +14,7 @@ namespace Oblatix.ManicTime.Shared.AppSettings;
 /// </summary>
 public class GlobalAppSettings(DapperDataConnection database, UserContextAccessor userContextAccessor)
 {
-    internal static readonly JsonSerializerSettings Json = new() { ContractResolver = new CamelCasePropertyNamesContractResolver() };
+    private static readonly JsonSerializerSettings Json = new() { ContractResolver = new CamelCasePropertyNamesContractResolver() };
 
     public IGlobalAppSettingsSnapshot GetSnapshot()
     {
