@@ -9,5 +9,6 @@ public record LicenseKeyData(LicenseKeyType Type, string? Name, string? Key);
 /// </summary>
 public record LicenseValidationData(int? Quantity, DateOnly? UpgradeExpirationDate, string? LicenseKeyHash, bool IsExpired)
 {
+    [Newtonsoft.Json.JsonIgnore]
     public int? MaximumUsers => Quantity;
 }
