@@ -22,7 +22,7 @@ if ! mariadb-admin --socket="$sock" ping >/dev/null 2>&1; then
     fi
     mariadbd --no-defaults --user="$(id -un)" --datadir="$data/db" --socket="$sock" \
         --bind-address=127.0.0.1 --port=$port --pid-file="$data/mysqld.pid" \
-        --log-error="$data/error.log" --character-set-server=utf8mb4 --collation-server=utf8mb4_bin \
+        --log-error="$data/error.log" --character-set-server=utf8mb4 --collation-server=utf8mb4_uca1400_as_ci \
         >/dev/null 2>&1 &
     for _ in $(seq 1 60); do
         mariadb-admin --socket="$sock" ping >/dev/null 2>&1 && break
@@ -36,8 +36,8 @@ field() { python3 -c "import sys;print(dict(p.split('=',1) for p in sys.argv[1].
 user=$(field "User ID"); password=$(field Password)
 
 mariadb --socket="$sock" <<SQL
-CREATE DATABASE IF NOT EXISTS dbo CHARACTER SET utf8mb4 COLLATE utf8mb4_bin;
-CREATE DATABASE IF NOT EXISTS StorageProcedures CHARACTER SET utf8mb4 COLLATE utf8mb4_bin;
+CREATE DATABASE IF NOT EXISTS dbo CHARACTER SET utf8mb4 COLLATE utf8mb4_uca1400_as_ci;
+CREATE DATABASE IF NOT EXISTS StorageProcedures CHARACTER SET utf8mb4 COLLATE utf8mb4_uca1400_as_ci;
 CREATE USER IF NOT EXISTS '$user'@'127.0.0.1' IDENTIFIED BY '$password';
 GRANT ALL ON dbo.* TO '$user'@'127.0.0.1';
 GRANT ALL ON StorageProcedures.* TO '$user'@'127.0.0.1';

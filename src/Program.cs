@@ -2,7 +2,6 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Mvc.Formatters;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Security;
@@ -19,12 +18,7 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterModule(new ServerModule(builder.Configuration, builder.Environment.ContentRootPath));
     container.RegisterModule<MyTimelinesModule>();
 });
-// A null result answers 200 with no body.
-builder.Services.AddControllers(options =>
-{
-    options.OutputFormatters.RemoveType<HttpNoContentOutputFormatter>();
-    options.OutputFormatters.Insert(0, new NullResultFormatter());
-}).AddNewtonsoftJson();
+builder.Services.AddControllers().AddNewtonsoftJson();
 builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
     .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
 // The default policy names the scheme, so UseUi's authentication of UI requests signs them in.
@@ -65,9 +59,3 @@ static int? StatusOf(Exception exception) => exception switch
 };
 
 public partial class Program;
-
-internal sealed class NullResultFormatter : IOutputFormatter
-{
-    public bool CanWriteResult(OutputFormatterCanWriteContext context) => context.Object is null;
-    public Task WriteAsync(OutputFormatterWriteContext context) => Task.CompletedTask;
-}

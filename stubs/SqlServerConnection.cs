@@ -11,8 +11,7 @@ namespace Stubs.SqlServer;
 
 public sealed partial class SqlServerConnection(string connectionString) : DbConnection
 {
-    // Commands run in the connection's open transaction, as on SQL Server, whether or not they
-    // name it.
+    // Commands run in the connection's open transaction, whether or not they name it.
     private readonly MySqlConnection _connection =
         new(new MySqlConnectionStringBuilder(connectionString) { IgnoreCommandTransaction = true }.ConnectionString);
 

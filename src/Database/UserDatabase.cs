@@ -23,7 +23,7 @@ public class UserDatabase(DapperDataConnection database) : IUserDatabase
 
     public Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken) =>
         database.QueryAsync<ServerUser>(
-            "SELECT * FROM Users WHERE (@IncludeArchived OR NOT Archived)" +
+            "SELECT * FROM Users WHERE NOT Deleted AND (@IncludeArchived OR NOT Archived)" +
             " AND (@UserType IS NULL OR UserType = @UserType AND UserKey = @UserKey)" +
             " AND (@AllIds OR UserId IN @UserIds) ORDER BY UserId",
             new { query.IncludeArchived, query.UserType, query.UserKey, AllIds = query.UserIds is null, UserIds = query.UserIds ?? [] },

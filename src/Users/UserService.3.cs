@@ -22,7 +22,7 @@ public partial class UserService : IUserService
             throw new ArgumentException("CreateUser arguments are invalid or missing.");
         }
 
-        var passwordSha256String = manicTimeUserTyped.LockSecret!.Sha256();
+        var passwordSha256String = manicTimeUserTyped.LockSecret!.Encrypt();
         var newUser = ServerUser.CreateNew("ManicTime", manicTimeUserTyped.UserKey, manicTimeUserTyped.Username,
             manicTimeUserTyped.DisplayName, null, null,
             null, null, passwordSha256String, 1);

@@ -11,7 +11,7 @@ public class StartTests(WebApplicationFactory<Program> factory) : ServerTest(fac
     {
         var response = await Client().GetAsync("/ui-api/license");
 
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
         Assert.Equal("", await response.Content.ReadAsStringAsync());
     }
 
@@ -23,6 +23,16 @@ public class StartTests(WebApplicationFactory<Program> factory) : ServerTest(fac
         var client = password is null ? Factory.CreateClient() : Client(password: password);
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/ui-api/license")).StatusCode);
+    }
+
+    [Fact]
+    public async Task An_account_whose_email_changed_with_capitals_is_found_and_signs_in_lower_cased()
+    {
+        var lena = await AddAccount("lena");
+        await Users.ChangeUserEmailAsync(lena.Id, "Lena.Fischer@Harbor.example", default);
+
+        Assert.Equal(lena.Id, (await Users.GetAsync(Users.CreateUserSource("lena.fischer@harbor.example"), default))?.Id);
+        Assert.Equal(HttpStatusCode.NoContent, (await Client("lena.fischer@harbor.example", "secret").GetAsync("/ui-api/license")).StatusCode);
     }
 
     [Fact]

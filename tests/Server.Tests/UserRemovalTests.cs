@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Mvc.Testing;
+using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Server.Tests;
@@ -60,7 +61,7 @@ public class UserRemovalTests(WebApplicationFactory<Program> factory) : ServerTe
 
         await Users.Delete(carol.Id, default);
 
-        Assert.True((await Resolve<IUserDatabase>().FindByUserIdAsync(carol.Id))!.Deleted);
+        Assert.Equal(new[] { true }, await Sql<bool>("SELECT Deleted FROM Users WHERE UserId = @Id", carol));
         Assert.Equal(All.Except(["CustomWorkTimeSettings", "Tags", "Timelines"]), await Left(carol.Id));
         Assert.Equal(All, await Left(dave.Id));
 
@@ -68,6 +69,25 @@ public class UserRemovalTests(WebApplicationFactory<Program> factory) : ServerTe
         await Users.Delete(carol.Id, default);
 
         Assert.Equal(All, await Left(carol.Id));
+    }
+
+    [Fact]
+    public async Task A_user_removed_by_Delete_is_not_visible_not_counted_against_the_licence_and_not_deleted_again()
+    {
+        await SaveTrial();
+        var admin = await Admin();
+        var carol = await AddAccount("carol");
+        await Users.Delete(carol.Id, default);
+
+        var created = new List<ServerUser?>();
+        foreach (var name in new[] { "u1", "u2", "u3", "u4" })
+            created.Add((await Users.GetOrCreateAsync(Users.CreateUserSource(name), default)).ServerUser);
+        using (As(admin))
+            Assert.DoesNotContain(carol.Id, (await Resolve<VisibleUsersChecker>().GetUsersVisibleToCurrentUserAsync(null)).Select(u => u.UserId));
+        await Users.DeleteAsync(carol.Id, default);
+
+        Assert.All(created, Assert.NotNull);
+        Assert.Equal(new[] { true }, await Sql<bool>("SELECT Deleted FROM Users WHERE UserId = @Id", carol));
     }
 
     [Theory]

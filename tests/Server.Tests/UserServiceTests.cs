@@ -105,7 +105,19 @@ public class UserServiceTests(WebApplicationFactory<Program> factory) : ServerTe
         var user = await Users.CreateUserAsync(Account("Dan@X.test", lockSecret: "lock"), default);
 
         var stored = (await Stored(user.UserId))!;
-        Assert.Equal(("ManicTime", "dan@x.test", "lock".Sha256(), archived), (stored.UserType, stored.UserKey, stored.LockSecret, stored.Archived));
+        Assert.Equal(("ManicTime", "dan@x.test", archived), (stored.UserType, stored.UserKey, stored.Archived));
+    }
+
+    [Fact]
+    public async Task A_signed_up_account_is_unlocked_with_its_lock_secret()
+    {
+        await Users.CreateUserAsync(Account("dan@x.test", lockSecret: "lk-vera-3"), default);
+
+        var wrong = await Users.UnlockUserAsync(Account("dan@x.test", "dan-password", "other"), default);
+        var unlocked = await Users.UnlockUserAsync(Account("dan@x.test", "dan-password", "lk-vera-3"), default);
+
+        Assert.Null(wrong);
+        Assert.True(HasPassword(unlocked!, "dan-password"));
     }
 
     [Theory]

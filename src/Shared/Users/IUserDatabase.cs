@@ -26,8 +26,8 @@ public interface IUserDatabase
 }
 
 /// <summary>
-/// Which users <see cref="IUserDatabase.GetAsync"/> returns. All returns every user, archived and
-/// deleted ones included.
+/// Which users <see cref="IUserDatabase.GetAsync"/> returns. All returns every user, archived ones
+/// included; users marked deleted are never returned.
 /// </summary>
 public record UserDatabaseQuery
 {
