@@ -38,7 +38,7 @@ public class BasicAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOpti
             ? (await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", name.ToLowerInvariant()),
                 Context.RequestAborted)).SingleOrDefault()
             : null;
-        if (user is null || user.LockSecret is not null || !user.Enabled || user.Archived || user.Deleted ||
+        if (user is null || user.LockSecret is not null || !user.Enabled || user.Archived ||
             !passwordHasher.VerifyPassword(credentials[1], user.Password))
             return AuthenticateResult.Fail("Wrong user name or password.");
 

@@ -27,7 +27,7 @@ public partial class UserService : IUserService
     /// </summary>
     private async Task<ServerUser[]> GetServerAdminsAsync(CancellationToken cancellationToken) =>
         (await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false))
-        .Where(user => user.IsAdministratorLocal() && !user.Deleted)
+        .Where(user => user.IsAdministratorLocal())
         .ToArray();
 
     /// <summary>
