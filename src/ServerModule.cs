@@ -52,7 +52,7 @@ public class ServerModule(IConfiguration configuration, string contentRootPath) 
             typeof(ServerRoleDatabase), typeof(AssignmentUpdaterFactory), typeof(ServerTagTimelineService),
             typeof(TagImportService), typeof(TimelineLockService)).SingleInstance();
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
-        builder.RegisterType<UserService>().AsSelf().As<IUserService>().InstancePerLifetimeScope();
+        builder.RegisterType<UserService>().AsSelf().As<IUserService>().SingleInstance();
         builder.RegisterType<VisibleUsersChecker>().InstancePerLifetimeScope();
 
         if (OperatingSystem.IsWindows())

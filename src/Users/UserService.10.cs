@@ -44,7 +44,7 @@ public partial class UserService : IUserService
 
         var users = await _userDatabase.GetAsync(
             UserDatabaseQuery.All.WithUserTypeAndKey(manicUser.UserType, manicUser.UserKey),
-            CancellationToken.None).ConfigureAwait(false);
+            cancellationToken).ConfigureAwait(false);
         var dbUser = users.SingleOrDefault();
 
         if (dbUser == null || dbUser.LockSecret == null) {

@@ -40,13 +40,16 @@ public partial class UserService : IUserService
             // Earliest Created wins. On equal Created values MinBy keeps the first one in the
             // sorted order, so the pick among ties depends on the order the query returns them in.
             var firstUserWithThisSid = users.OrderByDescending(a => a.Created).MinBy(a => a.Created);
-            // Only the earliest row counts as newly created. A losing concurrent request returns
-            // the earlier user with isNew false, and the row it just saved stays stored.
+            // Only the earliest row counts as newly created. A losing concurrent request removes
+            // the row it just saved and returns the earlier user with isNew false.
             if (firstUserWithThisSid?.UserId == newUser.UserId)
                 return new GetOrCreateUserResult(newUser, isNew: true);
 
             if (firstUserWithThisSid != null)
+            {
+                await _userDatabase.DeleteAsync(newUser.UserId, cancellationToken).ConfigureAwait(false);
                 return new GetOrCreateUserResult(firstUserWithThisSid, isNew: false);
+            }
 
             // Debug.Fail only has an effect in debug builds. Otherwise the saved user is returned
             // as new.

@@ -158,7 +158,7 @@ public class WindowsUserFinder : IWindowsUserFinder
         try
         {
             using var principalContext = new PrincipalContext(contextType);
-            var user = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
+            using var user = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
             if (user is not null)
             {
                 // If DisplayName is null, the principal's Name is used instead. EmailAddress may

@@ -134,6 +134,16 @@ public class AdminSettingsTests(WebApplicationFactory<Program> factory) : Server
     }
 
     [Fact]
+    public async Task A_user_without_CreateSetup_may_neither_download_the_setup_nor_check_an_account()
+    {
+        await AddAccount("carol");
+        var client = Client("carol", "secret");
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/ui-api/setup", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync($"/ui-api/setup/checkUser?clientUsername={AdminName}")).StatusCode);
+    }
+
+    [Fact]
     public async Task The_setup_download_is_a_camel_case_attachment_that_forbids_overrides_and_names_this_server()
     {
         var response = await Client().PostAsync("/ui-api/setup", null);

@@ -1,4 +1,6 @@
+using Autofac;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Auth;
 using Oblatix.ManicTime.Server.Security;
@@ -24,11 +26,20 @@ public class UserServiceTests(WebApplicationFactory<Program> factory) : ServerTe
 
     private async Task<string> UpdateStatements() => (await Sql<(string, string)>("SHOW GLOBAL STATUS LIKE 'Com_update'")).Single().Item2;
 
-    private record Source(string Username, LeaveSettings? LeaveSettings = null) : IUserSource
+    /// <summary>
+    /// A directory user; Meanwhile runs while the server asks for the user's details, as a second
+    /// request for the same user would.
+    /// </summary>
+    private record Source(string Username, LeaveSettings? LeaveSettings = null, Func<Task>? Meanwhile = null) : IUserSource
     {
         public string UserType => "Windows";
         public string UserKey => Username;
-        public Task<UserDetails?> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken) => Task.FromResult<UserDetails?>(null);
+
+        public async Task<UserDetails?> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken)
+        {
+            await (Meanwhile?.Invoke() ?? Task.CompletedTask);
+            return null;
+        }
     }
 
     [Fact]
@@ -82,6 +93,24 @@ public class UserServiceTests(WebApplicationFactory<Program> factory) : ServerTe
 
         Assert.Equal((true, false, created.ServerUser!.UserId), (created.IsNew, again.IsNew, again.ServerUser!.UserId));
         Assert.Equal(created.ServerUser.UserId, (await Users.GetAsync(Directory("bob"), default))!.UserId);
+    }
+
+    [Fact]
+    public async Task Two_requests_creating_the_same_user_at_once_leave_one_stored_user()
+    {
+        await SaveTrial();
+        GetOrCreateUserResult? first = null;
+        var late = await Users.GetOrCreateAsync(new Source("dave", Meanwhile: async () => first = await Users.GetOrCreateAsync(new Source("dave"), default)), default);
+
+        Assert.Equal((true, false, first!.ServerUser!.UserId), (first.IsNew, late.IsNew, late.ServerUser!.UserId));
+        Assert.Equal(first.ServerUser.UserId, (await Users.GetAsync(new Source("dave"), default))!.UserId);
+
+        using var otherRequest = Factory.Services.GetRequiredService<ILifetimeScope>().BeginLifetimeScope();
+        Task<GetOrCreateUserResult>? other = null;
+        var erin = await Users.GetOrCreateUserAsync(new Source("erin", Meanwhile: () => Task.WhenAny(
+            other = otherRequest.Resolve<UserService>().GetOrCreateUserAsync(new Source("erin"), default), Task.Delay(1000))), default);
+
+        Assert.Equal(erin.ServerUser!.UserId, (await other!).ServerUser!.UserId);
     }
 
     [Fact]
