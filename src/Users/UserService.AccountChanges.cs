@@ -13,19 +13,18 @@ public partial class UserService : IUserService
     public async Task<ServerUser> CreateUserAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
     {
         using var step = Profiler.Task();
-        var manicTimeUserTyped = (ManicTimeUser)manicTimeUser;
 
-        if (string.IsNullOrEmpty(manicTimeUserTyped.LockSecret) ||
-            string.IsNullOrEmpty(manicTimeUserTyped.Username) ||
-            !manicTimeUserTyped.ValidateEmail())
+        if (string.IsNullOrEmpty(manicTimeUser.LockSecret) ||
+            string.IsNullOrEmpty(manicTimeUser.Username) ||
+            !manicTimeUser.ValidateEmail())
         {
             throw new ArgumentException("CreateUser arguments are invalid or missing.");
         }
 
-        var passwordSha256String = manicTimeUserTyped.LockSecret!.Encrypt();
-        var newUser = ServerUser.CreateNew("ManicTime", manicTimeUserTyped.UserKey, manicTimeUserTyped.Username,
-            manicTimeUserTyped.DisplayName, null, null,
-            null, null, passwordSha256String, 1);
+        var encryptedLockSecret = manicTimeUser.LockSecret!.Encrypt();
+        var newUser = ServerUser.CreateNew("ManicTime", manicTimeUser.UserKey, manicTimeUser.Username,
+            manicTimeUser.DisplayName, null, null,
+            null, null, encryptedLockSecret, 1);
 
         var canAddUser = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
         if (!canAddUser)

@@ -13,10 +13,10 @@ public partial class UserService : IUserService
     public async Task UpdateNameFromActiveDirectory(ServerUser user, CancellationToken cancellationToken)
     {
         using var _ = Profiler.Task(nameof(UserService) + "." + nameof(UpdateNameFromActiveDirectory));
-        var type = _globalAppSettings.GetSnapshot().AuthenticationType();
+        var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
         // Only Windows authentication resolves the stored key as a security ID. Other modes return
         // without loading or saving anything.
-        var windowsUser = type == AppAuthenticationType.Windows
+        var windowsUser = authenticationType == AppAuthenticationType.Windows
             ? _windowsUserFinder.FindBySecurityId(user.UserKey)
             : null;
         if (windowsUser is null)

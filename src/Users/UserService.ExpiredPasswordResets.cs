@@ -10,7 +10,7 @@ public partial class UserService : IUserService
     {
         using IDisposable performance = Profiler.Task("UserService.RemoveAllExpiredPasswordResetsAsync", null);
         foreach (ServerUser user in (await _userDatabase.GetAsync(UserDatabaseQuery.All, cancellationToken).ConfigureAwait(false))
-                 .Where(CanResetPassword))
+                 .Where(IsPasswordResetExpired))
         {
             // Each user is saved separately, so cancellation keeps earlier removals.
             await _userDatabase.SaveAsync(
@@ -23,7 +23,7 @@ public partial class UserService : IUserService
 
         // True when a reset is pending and is undated or older than one day. For example, 30 hours
         // gives TotalDays 1.25 and is removed; exactly 24 hours gives 1 and is kept.
-        bool CanResetPassword(ServerUser a)
+        bool IsPasswordResetExpired(ServerUser a)
         {
             if (a.PasswordResetSecret is null)
             {

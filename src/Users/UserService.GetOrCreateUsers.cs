@@ -28,12 +28,12 @@ public partial class UserService : IUserService
         using var __ = await _getOrCreateUserLock.LockAsync(UserTypeAndKey.Format(userSource.UserType, userSource.UserKey),
             cancellationToken).ConfigureAwait(false);
 
-        var user = await _userDatabase.GetAsync(UserDatabaseQuery.All
+        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All
                 .WithUserTypeAndKey(userSource.UserType, userSource.UserKey),
             cancellationToken).ConfigureAwait(false);
 
         // Throws if more than one stored user matches the type and key.
-        var serverUser = user.SingleOrDefault();
+        var serverUser = users.SingleOrDefault();
 
         if (serverUser == null)
         {
@@ -95,12 +95,10 @@ public partial class UserService : IUserService
     }
 
     public async Task<ServerUser?> LockUserAsync(
-        ManicTimeUser user,
+        ManicTimeUser manicTimeUser,
         CancellationToken cancellationToken)
     {
         using var _ = Profiler.Task();
-        // A source that is not a ManicTimeUser throws here, before the secret check.
-        var manicTimeUser = (ManicTimeUser)user;
         if (string.IsNullOrEmpty(manicTimeUser.LockSecret))
             throw new ArgumentException("LockUser arguments are missing.");
 

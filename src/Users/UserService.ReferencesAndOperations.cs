@@ -21,12 +21,12 @@ public partial class UserService : IUserService
     [SupportedOSPlatform("windows")]
     private async Task UpdateUserDetailsFromActiveDirectoryAsync(CancellationToken cancellationToken)
     {
-        using var win = WindowsIdentity.GetCurrent();
-        var principle = new WindowsPrincipal(win);
+        using var identity = WindowsIdentity.GetCurrent();
+        var principal = new WindowsPrincipal(identity);
 
         // Directory access needs the process to run as an administrator. Otherwise this throws
         // with a request to restart the server.
-        if (!principle.IsInRole(WindowsBuiltInRole.Administrator))
+        if (!principal.IsInRole(WindowsBuiltInRole.Administrator))
             throw new ManicTimeServerException("Current user is not member of administrator group.",
                 ExceptionAction.RestartServer);
 
@@ -37,11 +37,11 @@ public partial class UserService : IUserService
         using var context = new PrincipalContext(ContextType.Domain, domain, username, password);
         using var searcher = new PrincipalSearcher(new GroupPrincipal(context));
 
-        var result = searcher.FindAll();
+        var groups = searcher.FindAll();
 
         // GetMembers(true) expands nested groups, so a user in several groups appears several
         // times. Locked-out accounts are dropped.
-        var enumerable = result.OfType<GroupPrincipal>()
+        var activeMembers = groups.OfType<GroupPrincipal>()
             .SelectMany(g => g.GetMembers(true).OfType<UserPrincipal>())
             .Select(u => new
             {
@@ -51,7 +51,7 @@ public partial class UserService : IUserService
         // Duplicates by distinguished name collapse to the last entry. A null SamAccountName is
         // keyed as empty. Single throws if two different accounts share a SamAccountName, compared
         // case-insensitively.
-        var activeDirectoryUsers = enumerable
+        var activeDirectoryUsers = activeMembers
             .GroupBy(x => x.DistinguishedName, StringComparer.OrdinalIgnoreCase)
             .Select(s => s.Last())
             .GroupBy(x => x.SamAccountName ?? string.Empty, StringComparer.OrdinalIgnoreCase)

@@ -38,22 +38,22 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task RemoveUserFromWorkTime(int userId, CancellationToken cancellationToken)
         {
-            var globalUserSnapshot = _globalAppSettings.GetSnapshot();
+            var appSettings = _globalAppSettings.GetSnapshot();
             // Only OpenIdConnect with multitenancy enabled uses the default updater; every other
             // setup edits the global scope.
-            if (globalUserSnapshot.AuthenticationType() == "OpenIdConnect" && globalUserSnapshot.MultitenancyEnabled())
+            if (appSettings.AuthenticationType() == "OpenIdConnect" && appSettings.MultitenancyEnabled())
             {
-                using var globalSettingsUpdater = await _globalAppSettings.GetUpdaterAsync();
-                await RemoveUserFromWorkTimeAsync(globalSettingsUpdater);
+                using var settingsUpdater = await _globalAppSettings.GetUpdaterAsync();
+                await RemoveUserFromWorkTimeAsync(settingsUpdater);
             }
             else
             {
-                using var globalSettingsUpdater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync();
-                await RemoveUserFromWorkTimeAsync(globalSettingsUpdater);
+                using var settingsUpdater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync();
+                await RemoveUserFromWorkTimeAsync(settingsUpdater);
             }
-            async Task RemoveUserFromWorkTimeAsync(IGlobalAppSettingsUpdater globalSettingsUpdater)
+            async Task RemoveUserFromWorkTimeAsync(IGlobalAppSettingsUpdater settingsUpdater)
             {
-                var customWorkTimeSettings = globalSettingsUpdater.GetWorkTimeCustomWorkTime();
+                var customWorkTimeSettings = settingsUpdater.GetWorkTimeCustomWorkTime();
                 // Materialized so the matching entries are fixed before the collection is changed
                 // below.
                 var customWorkTime = customWorkTimeSettings.Where(c => c.UserIds.Contains(userId)).ToArray();
@@ -62,8 +62,8 @@ namespace Oblatix.ManicTime.Server.Users
                 if (customWorkTime.Any())
                 {
                     customWorkTimeSettings.RemoveRange(customWorkTime);
-                    globalSettingsUpdater.SetWorkTimeCustomWorkTime(customWorkTimeSettings);
-                    await globalSettingsUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
+                    settingsUpdater.SetWorkTimeCustomWorkTime(customWorkTimeSettings);
+                    await settingsUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
                 }
             }
         }

@@ -31,11 +31,8 @@ public partial class UserService : IUserService
         await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<ServerUser?> UnlockUserAsync(ManicTimeUser user, CancellationToken cancellationToken) {
+    public async Task<ServerUser?> UnlockUserAsync(ManicTimeUser manicUser, CancellationToken cancellationToken) {
         using var _ = Profiler.Task();
-
-        // Only ManicTimeUser is accepted here. Any other IUserSource throws InvalidCastException.
-        var manicUser = (ManicTimeUser)user;
 
         if (string.IsNullOrEmpty(manicUser.LockSecret) || string.IsNullOrEmpty(manicUser.Password)
             || string.IsNullOrEmpty(manicUser.Token) || string.IsNullOrEmpty(manicUser.CookieSecret)) {

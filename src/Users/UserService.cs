@@ -278,13 +278,13 @@ public partial class UserService : IUserService
         var admins = users.Where(UserExtensions.IsAdministratorLocal).ToArray();
 
         _logger.LogTrace("Migrating user settings: Renaming duplicated usernames");
-        foreach (var username in duplicatedUsernames)
+        foreach (var duplicateGroup in duplicatedUsernames)
         {
             if (cancellationToken.IsCancellationRequested) { return; }
 
             // Every member of a duplicate group that isn't skipped gets renamed, so no one keeps
             // the plain name. If every member is skipped, the duplicate stays as it is.
-            foreach (var user in username)
+            foreach (var user in duplicateGroup)
             {
                 string? newUsername = null;
 
@@ -383,7 +383,7 @@ public partial class UserService : IUserService
         }
 
         _logger.LogTrace($"Creating new user with username {manicTimeUser.Username}, permissions: Admin = {shouldBeAdmin}");
-        var autoTeam = await _teamDatabase.GetAutojoinTeams(cancellationToken);
+        var autojoinTeams = await _teamDatabase.GetAutojoinTeams(cancellationToken);
         // The creation time comes from TimeProvider, so tests can pin it.
         var user = await _userDatabase.CreateAsync(new CreateUserParameters(
             shouldBeAdmin, 
@@ -399,13 +399,13 @@ public partial class UserService : IUserService
             cancellationToken);
 
         // A null from GetAutojoinTeams means the new user joins no team.
-        if (autoTeam is not null)
+        if (autojoinTeams is not null)
         {
-            foreach (var increment in autoTeam)
+            foreach (var autojoinTeam in autojoinTeams)
             {
                 // These inserts run after CreateAsync has returned, outside any transaction. If
                 // one fails, the user already exists with only some of the auto-join teams.
-                await _teamDatabase.AddUserTeam(user.Id, increment.TeamToJoinId, cancellationToken);
+                await _teamDatabase.AddUserTeam(user.Id, autojoinTeam.TeamToJoinId, cancellationToken);
             }
         }
 

@@ -23,13 +23,13 @@ public class WindowsUserFinder : IWindowsUserFinder
         var fullUsername = username.Contains('\\') || username.Contains('@')
             ? username
             : $"{SharedWindowsHelper.GetMachineNetBiosDomain()}\\{username}";
-        var NTAccount = new NTAccount(fullUsername);
+        var account = new NTAccount(fullUsername);
 
         try
         {
             // The name is translated to a SID and then back to an account name, so the returned
             // Username is the form Windows reports, not the input text.
-            var securityIdentifier = NTAccount.Translate(typeof(SecurityIdentifier));
+            var securityIdentifier = account.Translate(typeof(SecurityIdentifier));
             var user = FindByIdentityReference(securityIdentifier);
 
             return user;
