@@ -13,14 +13,13 @@ public class ScreenshotDocumentsResource
     public long Sequence { get; set; }
 
     /// <summary>
-    /// In the initializer, the left side names the property and the right side resolves to the
-    /// identically named parameter.
+    /// A resource holding the given values.
     /// </summary>
-    public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence)
+    public static ScreenshotDocumentsResource Create(string openIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence)
     {
         return new ScreenshotDocumentsResource()
         {
-            OpenIdConnectUserId = OpenIdConnectUserId,
+            OpenIdConnectUserId = openIdConnectUserId,
             EnvironmentId = environmentId,
             ScreenshotTime = screenshotTime,
             Sequence = sequence
