@@ -91,16 +91,16 @@ namespace Oblatix.ManicTime.Server.Users
 
             // The updater covers only this user's settings scope. Deletes and email report cleanup
             // are committed together.
-            var globalSettings = (await _globalAppSettings.GetUpdaterAsync(new [] { new SettingsScope("User", user.UserId.ToString()) }, cancellationToken: cancellationToken).ConfigureAwait(false));
-            using (globalSettings)
+            var userSettingsUpdater = await _globalAppSettings.GetUpdaterAsync(new [] { new SettingsScope("User", user.UserId.ToString()) }, cancellationToken: cancellationToken).ConfigureAwait(false);
+            using (userSettingsUpdater)
             {
-                foreach (var key in globalSettings.GetAllRootKeys())
+                foreach (var key in userSettingsUpdater.GetAllRootKeys())
                 {
-                    globalSettings.Delete(key);
+                    userSettingsUpdater.Delete(key);
                 }
 
-                globalSettings.CollectUserEmailReportGarbage(user.UserId, _logger, _timeProvider);
-                await globalSettings.CommitAsync(cancellationToken).ConfigureAwait(false);
+                userSettingsUpdater.CollectUserEmailReportGarbage(user.UserId, _logger, _timeProvider);
+                await userSettingsUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
             }
             
 
