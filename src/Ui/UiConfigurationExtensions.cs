@@ -53,10 +53,10 @@ public static class AsyncEnumerableUiRequestExtensions
     {
         // Cancellation is observed between items through WithCancellation and by the newline write
         // and flush.
-        await foreach (var itemAsJson in items.WithCancellation(cancellationToken))
+        await foreach (var item in items.WithCancellation(cancellationToken))
         {
             // Serialize without cancellation so that we don't end up with an incomplete JSON.
-            await JsonSerializer.SerializeAsync(stream, (object?)itemAsJson, typeof(T), UiRequestJsonOptions.DefaultNotIndented, CancellationToken.None);
+            await JsonSerializer.SerializeAsync(stream, item, typeof(T), UiRequestJsonOptions.DefaultNotIndented, CancellationToken.None);
 
             // Append new line at the end so that consumers can painlessly 'read line' with their readers.
             await stream.WriteAsync(NewLine, cancellationToken);
