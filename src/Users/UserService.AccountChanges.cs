@@ -85,7 +85,7 @@ public partial class UserService : IUserService
         if (user.Password != null)
         {
             user = user.ResetPasswordHard(user.Password, token: _tokenGenerator.Generate().Sha256(),
-                resetToken: _tokenGenerator.Generate().Sha256());
+                cookieSecret: _tokenGenerator.Generate().Sha256());
         }
 
         await _userDatabase.SaveAsync(user, CancellationToken.None).ConfigureAwait(false);

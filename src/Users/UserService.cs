@@ -363,38 +363,38 @@ public partial class UserService : IUserService
         }
     }
 
-    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
+    public async Task<ServerUser> CreateUserAsync(IUserSource source, CancellationToken cancellationToken)
     {
-        var shouldBeAdmin = await ShouldBeAdmin(manicTimeUser, cancellationToken);
+        var shouldBeAdmin = await ShouldBeAdmin(source, cancellationToken);
 
         AnnualLeave[]? userAnnualLeaveParameters = default;
         // Without leave settings, null is passed and the user starts with no annual leave entry.
-        if (manicTimeUser.LeaveSettings is not null)
+        if (source.LeaveSettings is not null)
         {
             userAnnualLeaveParameters =
             [
                 new AnnualLeave
                 {
-                    YearStart = manicTimeUser.LeaveSettings.YearStart,
-                    YearEnd = manicTimeUser.LeaveSettings.YearEnd,
-                    AnnualLeaveDays = manicTimeUser.LeaveSettings.AnnualLeaves
+                    YearStart = source.LeaveSettings.YearStart,
+                    YearEnd = source.LeaveSettings.YearEnd,
+                    AnnualLeaveDays = source.LeaveSettings.AnnualLeaves
                 }
             ];
         }
 
-        _logger.LogTrace($"Creating new user with username {manicTimeUser.Username}, permissions: Admin = {shouldBeAdmin}");
+        _logger.LogTrace($"Creating new user with username {source.Username}, permissions: Admin = {shouldBeAdmin}");
         var autojoinTeams = await _teamDatabase.GetAutojoinTeams(cancellationToken);
         // The creation time comes from TimeProvider, so tests can pin it.
         var user = await _userDatabase.CreateAsync(new CreateUserParameters(
             shouldBeAdmin, 
-            manicTimeUser.Enabled, 
-            manicTimeUser.Username, 
-            manicTimeUser.FullUserName, 
-            manicTimeUser.FullName,
-            manicTimeUser.TimeZoneId, 
-            manicTimeUser.Email, 
+            source.Enabled, 
+            source.Username, 
+            source.FullUserName, 
+            source.FullName,
+            source.TimeZoneId, 
+            source.Email, 
             _timeProvider.GetUtcNow(), 
-            manicTimeUser.UserSourceType,
+            source.UserSourceType,
             userAnnualLeaveParameters), 
             cancellationToken);
 

@@ -25,11 +25,11 @@ public static class UserServiceExtensions
     {
         // Wraps the one user in a single-element batch so the batch overload decides the
         // operations.
-        var allowOperations = await userService
+        var allowedOperations = await userService
             .GetAllowedOperationsAsync(new[] { user }, currentUserId, cancellationToken)
             .ConfigureAwait(false);
         // Single() throws unless the batch result holds exactly one entry. Its value is this
         // user's set of operations.
-        return allowOperations.Single().Value;
+        return allowedOperations.Single().Value;
     }
 }

@@ -90,8 +90,8 @@ public sealed record ServerUser
             PasswordResetSecret = null, PasswordResetDate = null
         };
 
-    public ServerUser ResetPasswordHard(string password, string token, string resetToken) =>
-        ResetPassword(password, token, resetToken);
+    public ServerUser ResetPasswordHard(string password, string token, string cookieSecret) =>
+        ResetPassword(password, token, cookieSecret);
 
     public ServerUser ForgetPassword(string secretHash, DateTime date) =>
         this with { PasswordResetSecret = secretHash, PasswordResetDate = date };
