@@ -30,8 +30,9 @@ public class WindowsUserFinder : IWindowsUserFinder
             // The name is translated to a SID and then back to an account name, so the returned
             // Username is the form Windows reports, not the input text.
             var securityIdentifier = account.Translate(typeof(SecurityIdentifier));
+            var user = FindByIdentityReference(securityIdentifier);
 
-            return FindByIdentityReference(securityIdentifier);
+            return user;
         }
         catch (SystemException)
         {
