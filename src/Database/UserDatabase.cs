@@ -56,7 +56,7 @@ public class UserDatabase(DapperDataConnection database) : IUserDatabase
     {
         var userType = parameters.Source == UserSourceType.ActiveDirectory ? AppAuthenticationType.Windows : "ManicTime";
         var user = await SaveAsync(ServerUser.CreateNew(userType, parameters.Username.ToLowerInvariant(), parameters.Username,
-            parameters.FullName, parameters.Email, source: (int)parameters.Source) with
+            parameters.FullName, parameters.Email, source: parameters.Source) with
         {
             IsAdmin = parameters.IsAdmin,
             Enabled = parameters.Enabled,

@@ -24,7 +24,7 @@ public partial class UserService : IUserService
         var encryptedLockSecret = manicTimeUser.LockSecret!.Encrypt();
         var newUser = ServerUser.CreateNew("ManicTime", manicTimeUser.UserKey, manicTimeUser.Username,
             manicTimeUser.DisplayName, null, null,
-            null, null, encryptedLockSecret, 1);
+            null, null, encryptedLockSecret, UserSourceType.MSSQL);
 
         var canAddUser = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
         if (!canAddUser)

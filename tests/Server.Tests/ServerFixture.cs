@@ -61,7 +61,7 @@ public abstract class ServerTest(WebApplicationFactory<Program> factory) : IAsyn
     /// </summary>
     protected Task<ServerUser> AddAccount(string username, string password = "secret", bool isAdmin = false) =>
         Resolve<IUserDatabase>().SaveAsync(ServerUser.CreateNew("ManicTime", username.ToLowerInvariant(), username, username,
-            source: (int)UserSourceType.MSSQL) with { IsAdmin = isAdmin, Password = Resolve<PasswordHasher>().HashPassword(password) }, default);
+            source: UserSourceType.MSSQL) with { IsAdmin = isAdmin, Password = Resolve<PasswordHasher>().HashPassword(password) }, default);
 
     protected Task SaveTrial() => Resolve<ILicenseWriter>().SaveLicenseData(LicenseData.Trial, default);
 

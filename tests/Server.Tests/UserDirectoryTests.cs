@@ -8,7 +8,7 @@ public class UserDirectoryTests(WebApplicationFactory<Program> factory) : Server
     private const string AliceSid = "S-1-5-21-1004336348-1177238915-682003330-1001", BobSid = "S-1-5-21-1004336348-1177238915-682003330-1002";
 
     private Task<ServerUser> Save(string username, string? key = null, UserSourceType source = UserSourceType.ActiveDirectory, bool isAdmin = false) =>
-        Resolve<IUserDatabase>().SaveAsync(ServerUser.CreateNew("Windows", key ?? username, username, username, source: (int)source) with { IsAdmin = isAdmin }, default);
+        Resolve<IUserDatabase>().SaveAsync(ServerUser.CreateNew("Windows", key ?? username, username, username, source: source) with { IsAdmin = isAdmin }, default);
 
     private async Task<string> Names(string columns = "Username, FullUsername, DisplayName, Email") =>
         string.Join(", ", await Sql<string>($"SELECT CONCAT_WS('|', {columns}) FROM Users WHERE UserId > 1 ORDER BY UserId"));

@@ -34,12 +34,11 @@ public sealed record ServerUser
     public DateTime Created { get; init; }
 
     /// <summary>
-    /// A new, not yet stored user. The source is the <see cref="UserSourceType"/> value: 0 for
-    /// directory users, 1 for built-in accounts.
+    /// A new, not yet stored user, by default a directory user.
     /// </summary>
     public static ServerUser CreateNew(string userType, string userKey, string username, string displayName,
         string? email = null, string? password = null, string? token = null, string? cookieSecret = null,
-        string? lockSecret = null, int source = 0) => new()
+        string? lockSecret = null, UserSourceType source = UserSourceType.ActiveDirectory) => new()
     {
         UserType = userType,
         UserKey = userKey,
@@ -51,7 +50,7 @@ public sealed record ServerUser
         Token = token,
         CookieSecret = cookieSecret,
         LockSecret = lockSecret,
-        Source = (UserSourceType)source,
+        Source = source,
         Created = DateTime.UtcNow
     };
 
@@ -61,9 +60,9 @@ public sealed record ServerUser
     /// </summary>
     public static ServerUser FromIUserSource(string authenticationType, IUserSource source, UserDetails? details) =>
         CreateNew(source.UserType, source.UserKey, source.Username ?? "", details?.Name ?? source.Username ?? "",
-            details?.Email, source: (int)(authenticationType == AppAuthenticationType.Windows
+            details?.Email, source: authenticationType == AppAuthenticationType.Windows
                 ? UserSourceType.ActiveDirectory
-                : UserSourceType.MSSQL));
+                : UserSourceType.MSSQL);
 
     /// <summary>
     /// Archived users are kept but not counted against the licence.
